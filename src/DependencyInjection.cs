@@ -81,7 +81,7 @@ public static class DependencyInjection
             opt.ApplicationPrefix = configuration.ApplicationPrefix;
             opt.CircuitBreakerSettings = configuration.CircuitBreakerSettings;
         });
-        services.AddScoped<IRedisCache, RedisCache>();
+        services.AddScoped<IRedisCache, Cache.RedisCache>();
         return services;
     }
 }

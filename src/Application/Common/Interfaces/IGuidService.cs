@@ -1,0 +1,14 @@
+using System;
+
+namespace Mivolin.Application.Common.Interfaces;
+
+/// <summary>
+/// Creates ids.
+/// </summary>
+public interface IGuidService
+{
+    /// <summary>
+    /// A new random id.
+    /// </summary>
+    Guid NewGuid();
+}
