@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# ./run.sh test: starts redis-server on loopback, builds everything, runs the tests, then stops
-# what it started.
+# ./run.sh test | example: builds everything, starts redis-server and the GraphQL stand-in on
+# loopback, runs the tests or the example against them, then stops what it started.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -25,11 +25,12 @@ wait_port() {
 }
 
 case "${1:-}" in
-  test) ;;
-  *) echo "usage: ./run.sh test" >&2; exit 2 ;;
+  test | example) ;;
+  *) echo "usage: ./run.sh test|example" >&2; exit 2 ;;
 esac
 
 dotnet build tests/Mivolin.Infrastructure.Tests
+dotnet build stubs/GraphQLServer
 
 redis_port=$(free_port)
 redis-server --bind 127.0.0.1 --port "$redis_port" --save '' --appendonly no >/dev/null &
@@ -38,4 +39,15 @@ wait_port "$redis_port"
 export REDIS_CONNECTION="127.0.0.1:$redis_port"
 export REDIS_CLOSED_CONNECTION="127.0.0.1:$(free_port)"
 
-dotnet test --no-build tests/Mivolin.Infrastructure.Tests
+graphql_port=$(free_port)
+export GRAPHQL_ENDPOINT="http://127.0.0.1:$graphql_port/graphql"
+export GRAPHQL_API_KEY="key-$RANDOM$RANDOM"
+dotnet stubs/GraphQLServer/bin/Debug/net10.0/GraphQLServer.dll --urls "http://127.0.0.1:$graphql_port" --ApiKey "$GRAPHQL_API_KEY" >/dev/null &
+pids+=($!)
+wait_port "$graphql_port"
+
+if [[ $1 == test ]]; then
+  dotnet test --no-build tests/Mivolin.Infrastructure.Tests
+else
+  dotnet run --no-build --project example
+fi

@@ -23,7 +23,7 @@ public class RedisCacheTests
     /// <summary>
     /// The services as a caller registers them.
     /// </summary>
-    public static ServiceProvider AddRedisCache(string connection, string prefix) => new ServiceCollection()
+    private static ServiceProvider AddRedisCache(string connection, string prefix) => new ServiceCollection()
         .AddLogging()
         .AddRedisCache(new RedisConfiguration { ConnectionString = connection, ApplicationPrefix = prefix })
         .BuildServiceProvider();
