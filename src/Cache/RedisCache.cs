@@ -24,6 +24,7 @@ public class RedisCache: IRedisCache
     {
         // A failed connection yields a report with IsAvailable false and no record count.
         var (connectionSucced, multiplexer) = await TryConnectToRedisAsync();
+        await using var connection = multiplexer;
 
         if (!connectionSucced)
         {
@@ -52,7 +53,7 @@ public class RedisCache: IRedisCache
     public async Task ClearAllAsync()
     {
         // Unlike GetRedisInfoAsync, connection errors here propagate to the caller.
-        var connectionMultiplexer = await ConnectionMultiplexer.ConnectAsync(configuration.ConnectionString);
+        await using var connectionMultiplexer = await ConnectionMultiplexer.ConnectAsync(configuration.ConnectionString);
 
         var endpoint = connectionMultiplexer.GetEndPoints().First();
         var server = connectionMultiplexer.GetServer(endpoint);

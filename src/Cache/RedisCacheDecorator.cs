@@ -51,13 +51,14 @@ public class RedisCacheDecorator : IDistributedCache
         => TryExecuteActionAsync(() => distributedCache.RefreshAsync(key, token));
 
     /// <summary>
-    /// Memory is touched only when Redis fails, so an entry written during an outage can outlive a
-    /// later successful remove.
+    /// A successful remove also drops the fallback entry, so one written during an outage cannot
+    /// outlive it.
     /// </summary>
     public void Remove(string key)
     {
         if (TryExecuteAction(() => distributedCache.Remove(key)))
         {
+            MemoryCache.Remove(key);
             return;
         }
 
@@ -68,6 +69,7 @@ public class RedisCacheDecorator : IDistributedCache
     {
         if (await TryExecuteActionAsync(() => distributedCache.RemoveAsync(key, token)))
         {
+            MemoryCache.Remove(key);
             return;
         }
 

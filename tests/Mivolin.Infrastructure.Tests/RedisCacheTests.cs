@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,26 +57,42 @@ public class RedisCacheTests
     }
 
     [Fact]
-    public async Task ReportCountsAndClearRemovesOnlyTheKeysUnderThePrefix()
+    public async Task ReportCountsAndClearRemovesOnlyTheKeysUnderThePrefixAndNeitherLeavesAConnectionOpen()
     {
-        var provider = AddRedisCache(Connection, prefix);
+        // The client name marks this test's connections in the server's client list.
+        var connection = $"{Connection},name={prefix}";
+        var provider = AddRedisCache(connection, prefix);
         var cache = provider.GetRequiredService<IDistributedCache>();
         var redisCache = provider.GetRequiredService<IRedisCache>();
         await cache.SetStringAsync("first", "1");
         await cache.SetStringAsync("second", "2");
-        using var redis = await ConnectionMultiplexer.ConnectAsync(Connection);
+        using var redis = await ConnectionMultiplexer.ConnectAsync($"{Connection},allowAdmin=true");
         await redis.GetDatabase().StringSetAsync("other-" + prefix, "kept");
+        var server = redis.GetServer(redis.GetEndPoints()[0]);
+        var clientsBefore = await CountClientsAsync(server);
 
         var report = await redisCache.GetRedisInfoAsync();
         await redisCache.ClearAllAsync();
 
         Assert.True(report.IsAvailable);
         Assert.Equal(2, report.RecordCount);
-        Assert.Equal(Connection, report.ConnectionString);
+        Assert.Equal(connection, report.ConnectionString);
         Assert.Null(await cache.GetStringAsync("first"));
         Assert.Equal(0, (await redisCache.GetRedisInfoAsync()).RecordCount);
         Assert.Equal("kept", await redis.GetDatabase().StringGetAsync("other-" + prefix));
+        // The server drops a closed connection from its list shortly after the client closes it.
+        for (var i = 0; i < 20 && await CountClientsAsync(server) > clientsBefore; i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.Equal(clientsBefore, await CountClientsAsync(server));
     }
+
+    /// <summary>
+    /// Counts the server's connections that carry this test's client name.
+    /// </summary>
+    private async Task<int> CountClientsAsync(IServer server)
+        => (await server.ClientListAsync()).Count(client => client.Name == prefix);
 
     [Fact]
     public async Task ReportSaysUnavailableAndClearThrowsWhenRedisIsDown()
