@@ -72,15 +72,15 @@ public abstract class BaseGraphQLClient : IGraphQLClient, IDisposable
     /// </summary>
     private Task<TResponse> GetValueFromCacheAsync<TResponse>(IGraphQLRequest<TResponse> request, CancellationToken token = default)
     {
-        var json = $"{request.GetType()?.ToString()}|{JsonSerializer.Serialize(request.Variables)}";
+        var cacheKey = $"{request.GetType()?.ToString()}|{JsonSerializer.Serialize(request.Variables)}";
 
         // A distributed cache, when given, replaces the in-memory cache entirely.
         if (distributedCache is not null)
         {
-            return distributedCache.GetRecordOrCreateAsync(json, () => GetValueAsync(request, token));
+            return distributedCache.GetRecordOrCreateAsync(cacheKey, () => GetValueAsync(request, token));
         }
 
-        return MemoryCache.GetOrCreateAsync(json, async entry =>
+        return MemoryCache.GetOrCreateAsync(cacheKey, async entry =>
         {
             // Entries stay while read at least once every 10 minutes.
             entry.SlidingExpiration = TimeSpan.FromMinutes(10);
@@ -111,9 +111,7 @@ public abstract class BaseGraphQLClient : IGraphQLClient, IDisposable
             new JsonSerializerOptions(JsonSerializerDefaults.Web));
 
         // Only the data member is returned; errors in the response body are not read.
-        var result = deserialized.Data;
-
-        return result;
+        return deserialized.Data;
     }
 }
 
