@@ -51,28 +51,18 @@ public class RedisCacheDecorator : IDistributedCache
         => TryExecuteActionAsync(() => distributedCache.RefreshAsync(key, token));
 
     /// <summary>
-    /// A successful remove also drops the fallback entry, so one written during an outage cannot
-    /// outlive it.
+    /// The fallback entry is dropped whether or not Redis succeeds, so one written during an outage
+    /// cannot outlive a later remove.
     /// </summary>
     public void Remove(string key)
     {
-        if (TryExecuteAction(() => distributedCache.Remove(key)))
-        {
-            MemoryCache.Remove(key);
-            return;
-        }
-
+        TryExecuteAction(() => distributedCache.Remove(key));
         MemoryCache.Remove(key);
     }
 
     public async Task RemoveAsync(string key, CancellationToken token = default)
     {
-        if (await TryExecuteActionAsync(() => distributedCache.RemoveAsync(key, token)))
-        {
-            MemoryCache.Remove(key);
-            return;
-        }
-
+        await TryExecuteActionAsync(() => distributedCache.RemoveAsync(key, token));
         MemoryCache.Remove(key);
     }
 
